@@ -1,0 +1,12 @@
+using System.Windows.Forms;
+
+namespace Dorlevex.GisGkh.UIStarter
+{
+    public partial class UpdateProgressForm : Form
+    {
+        public UpdateProgressForm()
+        {
+            InitializeComponent();
+        }
+    }
+}
