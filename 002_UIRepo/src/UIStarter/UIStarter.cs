@@ -133,6 +133,7 @@ namespace Dorlevex.GisGkh.UIStarter
 
                         _logger.Info(string.Format("Найдено {0} обновлений.", changedFiles.Count));
                         var index = 0;
+                        totalProgress = true;
                         foreach (var file in changedFiles)
                         {
                             try
@@ -185,9 +186,10 @@ namespace Dorlevex.GisGkh.UIStarter
                                     Environment.ExitCode = -1;
                                     return Environment.ExitCode;
                                 }
+                                totalProgress = false;
+                                break;
                             }
                         }
-                        totalProgress = true;
                     }
                 }
                 finally

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
 using System.Net.Security;
@@ -37,10 +38,10 @@ namespace Dorlevex.ClientShared
             get
             {
                 if (_sit)
-                    return "https://sit.update-server.example";
+                    return ConfigurationManager.AppSettings["SitServer"] ?? "https://sit.update-server.example";
                 if (!_usedAlternative)
-                    return "https://sync.update-server.example";
-                return "https://sync2.update-server.example";
+                    return ConfigurationManager.AppSettings["SyncServer"] ?? "https://sync.update-server.example";
+                return ConfigurationManager.AppSettings["AlternativeSyncServer"] ?? "https://sync2.update-server.example";
             }
         }
 
@@ -129,7 +130,7 @@ namespace Dorlevex.ClientShared
 
         private static HttpRequestMessage RecreateRequest(HttpRequestMessage src)
         {
-            var req = new HttpRequestMessage(src.Method, src.RequestUri)
+            var req = new HttpRequestMessage(src.Method, new Uri(src.RequestUri.PathAndQuery, UriKind.Relative))
             {
                 Content = src.Content,
                 Version = src.Version
