@@ -32,8 +32,8 @@ namespace Dorlevex.GisGkh.UIStarter
                 {
                     var sit = startArguments?.Contains("-sit", StringComparer.InvariantCultureIgnoreCase) == true;
                     var client = new GisServiceAnonymousHttpClient(exception => _logger.Error(null, exception), sit);
-                    var totalProgress = false;
-                    while (!totalProgress)
+                    var updateCompleted = false;
+                    while (!updateCompleted)
                     {
                         HttpResponseMessage fileListResponse;
                         try
@@ -133,7 +133,7 @@ namespace Dorlevex.GisGkh.UIStarter
 
                         _logger.Info(string.Format("Найдено {0} обновлений.", changedFiles.Count));
                         var index = 0;
-                        totalProgress = true;
+                        updateCompleted = true;
                         foreach (var file in changedFiles)
                         {
                             try
@@ -156,8 +156,7 @@ namespace Dorlevex.GisGkh.UIStarter
                                     System.IO.FileMode.Create,
                                     System.IO.FileAccess.Write))
                                     {
-                                        var s = updateFileResponse.Content.ReadAsStreamAsync().Result;
-                                        s.CopyTo(fs);
+                                        updateFileResponse.Content.ReadAsStreamAsync().Result.CopyTo(fs);
                                     }
                                     System.IO.File.Copy(tempFileName, fullPath, true);
                                     System.IO.File.Delete(tempFileName);
@@ -186,7 +185,7 @@ namespace Dorlevex.GisGkh.UIStarter
                                     Environment.ExitCode = -1;
                                     return Environment.ExitCode;
                                 }
-                                totalProgress = false;
+                                updateCompleted = false;
                                 break;
                             }
                         }
